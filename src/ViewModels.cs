@@ -585,11 +585,12 @@ namespace TalraRel.RLauncher
         private async void RefreshSoftwaresAction()
         {
             Softwares.Clear();
-            var clts = await listService.RefreshList();
+            var clts = await listService.RefreshList(new Progress<int?>(OnProgress));
             foreach (var item in clts.Select(x => new SoftwareChannelViewModel(x)))
             {
                 Softwares.Add(item);
             }
+            IsInitializing = false;
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ public static partial class Regexes
     [GeneratedRegex(@"app-(\d+)\.(\d+)\.(\d+)", RegexOptions.Compiled | RegexOptions.CultureInvariant)]
     private static partial Regex CreateInstallFolderNameRegex();
     
-    private static readonly Regex localFolderNameRegex = CreateLocalFolderNameRegex();
+    public static Regex LocalFolderNameRegex { get; } = CreateLocalFolderNameRegex();
 
     private static readonly Regex serverFolderNameRegex = CreateServerFolderNameRegex();
 

@@ -10,6 +10,7 @@ using TalraRel.RLauncher.Model;
 using TalraRel.RLauncher.Utils;
 using SharpCompress.Archives;
 using SharpCompress.Archives.SevenZip;
+using Flurl;
 
 namespace TalraRel.RLauncher.Services;
 
@@ -150,7 +151,9 @@ public class SoftwareInstallerService
                     Trace.TraceError("SoftwareInstallerService.ExtractSetup: skipping entry {0} outside of {1}", entry.Key, destFolder);
                     continue;
                 }
-                    
+
+                Directory.CreateDirectory(entry.IsDirectory ? targetPath : Path.GetDirectoryName(targetPath)!);
+                if (entry.IsDirectory) continue;
                 entry.WriteToFile(targetPath);
             }
         }, cancellationToken);

@@ -1,0 +1,8 @@
+namespace TalraRel.RLauncher.Model;
+
+public enum ReleaseChannel
+{
+	Release,
+	ReleaseCandidate,
+	Alpha,
+}
