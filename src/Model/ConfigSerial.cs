@@ -20,7 +20,7 @@ public class ConfigSerial
 	public string ServerUrl { get; set; } = "http://localhost:5080/";
 
 	public static string DefaultConfigPath =>
-		Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RLauncher", "config.json");
+		Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "RLauncher", "config.json");
 
 	/// <summary>
 	/// A missing or unreadable file gives the default settings.
@@ -44,7 +44,7 @@ public class ConfigSerial
 	public static async Task SaveDefaultConfig(ConfigSerial config)
 	{
 		Directory.CreateDirectory(Path.GetDirectoryName(DefaultConfigPath)!);
-		await using var stream = File.Create(DefaultConfigPath);
+		using var stream = File.Create(DefaultConfigPath);
 		await JsonSerializer.SerializeAsync(stream, config, JsonSettings.GetJsonTypeInfo<ConfigSerial>()).ConfigureAwait(false);
 	}
 }

@@ -37,6 +37,13 @@ public class SoftwareInstallerService
         
     public void LaunchSoftware(InstalledSoftwareVersion softwareVersion)
     {
+        // 7z packages made on Windows carry no Unix mode, so elsewhere the exe is marked
+        // executable before it is started.
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(softwareVersion.MainExePath,
+                                 File.GetUnixFileMode(softwareVersion.MainExePath) | UnixFileMode.UserExecute);
+        }
         var startInfo = new ProcessStartInfo(softwareVersion.MainExePath)
         {
             UseShellExecute = true
