@@ -68,6 +68,8 @@ public class SoftwareListService
         var localFolders = Directory.Exists(installFolder)
                                ? Directory.EnumerateDirectories(installFolder).Select(Path.GetFileName).OfType<string>()
                                : [];
+        // Other software folders are listed by their folder name, when they hold an installed
+        // version.
         localFolders = localFolders.Where(x => !knownFolders.Contains(x) && Regexes.LocalFolderNameRegex.IsMatch(x)).Order();
         foreach (var folderName in localFolders)
         {
