@@ -580,12 +580,14 @@ namespace TalraRel.RLauncher
         }
 
         /// <summary>
-        /// The list is cleared before the await, so it stays empty until the service returns.
+        /// The list is cleared before the await, so it stays empty until the service returns, and
+        /// again after it, so that overlapping refreshes do not both append.
         /// </summary>
         private async void RefreshSoftwaresAction()
         {
             Softwares.Clear();
             var clts = await listService.RefreshList(new Progress<int?>(OnProgress));
+            Softwares.Clear();
             foreach (var item in clts.Select(x => new SoftwareChannelViewModel(x)))
             {
                 Softwares.Add(item);
@@ -648,6 +650,10 @@ namespace TalraRel.RLauncher
                     var pg = new Progress<int?>(softwareVersionViewModel.OnProgress);
                     var ct = CancellationToken.None;
                     await installerService.UninstallVersion(softwareVersionViewModel.Entity, ct);
+                }
+                catch (Exception ex)
+                {
+                    Trace.TraceError(ex.Message);
                 }
                 finally
                 {

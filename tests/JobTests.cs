@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using TalraRel.RLauncher.Services;
@@ -122,6 +123,25 @@ public class JobTests
         await TestLauncher.WaitUntil(() => version.CanBeInstalled);
         Assert.False(Directory.Exists(folder));
         Assert.False(viewModel.LaunchVersion.CanExecute(version));
+    }
+
+    [AvaloniaFact]
+    public async Task Uninstall_that_fails_leaves_the_version_installed_and_the_launcher_running()
+    {
+        var launcher = new TestLauncher();
+        var folder = launcher.Install("SoftwareViewer", "1.0.0");
+        var viewModel = await launcher.Start();
+        var version = viewModel.Softwares[0].Versions.Single(x => x.IsInstalled);
+        Directory.Delete(folder, true);
+
+        // Posted, as the window's click is, so that the handler runs in Avalonia's context.
+        Dispatcher.UIThread.Post(() => viewModel.UninstallVersion.Execute(version));
+        await TestLauncher.WaitUntil(() => version.IsLoading);
+        await TestLauncher.WaitUntil(() => !version.IsLoading);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(version.IsInstalled);
+        Assert.True(viewModel.UninstallVersion.CanExecute(version));
     }
 
     [AvaloniaFact]

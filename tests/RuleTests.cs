@@ -73,6 +73,15 @@ public class RuleTests
         Assert.False(Directory.Exists(source));
     }
 
+    [Fact]
+    public async Task MoveDirectory_fails_when_the_move_keeps_failing()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+
+        await Assert.ThrowsAsync<DirectoryNotFoundException>(() =>
+            SoftwareInstallerService.MoveDirectory(Path.Combine(root, "missing"), Path.Combine(root, "dest"), true, CancellationToken.None));
+    }
+
     [AvaloniaFact]
     public async Task Daemon_reports_a_unit_cancelled_before_its_turn_as_cancelled()
     {

@@ -61,6 +61,8 @@ public class SoftwareInstallerDaemonService :IDisposable {
     protected virtual void Dispose(bool disposing) {
         if (!disposedValue) {
             if (disposing) {
+                tokenSource.Cancel();
+                versionsToInstall.CompleteAdding();
                 tokenSource.Dispose();
                 versionsToInstall.Dispose();
             }

@@ -328,7 +328,7 @@ public class SoftwareInstallerService
                 Directory.Move(source, dest);
                 moved = true;
             }
-            catch (IOException ex)
+            catch (IOException ex) when (attemptCount > 0)
             {
                 Trace.TraceError($"While moving {source} to {dest} got error: {ex.Message}, retrying ({attemptCount} remaining)");
                 await Task.Delay(TimeSpan.FromMilliseconds(3000), cancellationToken);
