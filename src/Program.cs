@@ -41,6 +41,6 @@ internal class Program
 			.UsePlatformDetect()
 			.WithInterFont()
 			.WithMaterialSymbolsFont()
-			.WithIncosolataFont()
+			.WithInconsolataFont()
 			.LogToTrace(LogEventLevel.Warning);
 }

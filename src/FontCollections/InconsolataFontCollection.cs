@@ -6,7 +6,7 @@ namespace TalraRel.RLauncher.FontCollections;
 
 public static class InconsolataFontCollectionExt
 {
-	public static AppBuilder WithIncosolataFont(
+	public static AppBuilder WithInconsolataFont(
 		this AppBuilder c)
 	{
 		return c.ConfigureFonts(fontManager =>
