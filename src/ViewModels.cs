@@ -447,9 +447,9 @@ namespace TalraRel.RLauncher
             installerDaemonService.StartBackgroundInstallDaemon();
         }
 
-        private bool CanInstallVersion(BinaryPackageResponseViewModel? softwareVersionViewModel)
+        private bool CanInstallVersion(BinaryPackageResponseViewModel? package)
         {
-            return softwareVersionViewModel != null;
+            return package != null;
         }
 
         private bool CanLaunchVersion(SoftwareVersionViewModel softwareVersionViewModel)
@@ -502,7 +502,7 @@ namespace TalraRel.RLauncher
         {
             // Finds the channel and version that own the package by reference; if none matches,
             // the default tuple leaves version null and the next line throws.
-            var (clt, version, _) = Softwares.SelectMany(software => software.Versions.SelectMany(version => version.Packages.Select(package => (software, version, package)))).FirstOrDefault(x => x.package == package);
+            var (channel, version, _) = Softwares.SelectMany(software => software.Versions.SelectMany(version => version.Packages.Select(package => (software, version, package)))).FirstOrDefault(x => x.package == package);
             // Marks the version busy before queuing, so its install and launch states switch off
             // at once.
             version.IsLoading = true;
@@ -528,7 +528,7 @@ namespace TalraRel.RLauncher
                 Package = package.Entity,
                 Progress = pg,
                 SoftwareVersion = version.Entity,
-                SoftwareChannel = clt.Entity
+                SoftwareChannel = channel.Entity
             });
         }
 
@@ -586,9 +586,9 @@ namespace TalraRel.RLauncher
         private async void RefreshSoftwaresAction()
         {
             Softwares.Clear();
-            var clts = await listService.RefreshList(new Progress<int?>(OnProgress));
+            var channels = await listService.RefreshList(new Progress<int?>(OnProgress));
             Softwares.Clear();
-            foreach (var item in clts.Select(x => new SoftwareChannelViewModel(x)))
+            foreach (var item in channels.Select(x => new SoftwareChannelViewModel(x)))
             {
                 Softwares.Add(item);
             }

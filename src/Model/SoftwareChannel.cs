@@ -52,11 +52,11 @@ public class SoftwareChannel
 
 	public string GetChannelInstallFolderName()
 	{
-		var installOrder = SoftwareName;
+		var folderName = SoftwareName;
 
 		// Example: "Tool" with "Release" gives "Tool", and with "Release Candidate" gives
 		// "ToolReleaseCandidate". Any other channel name is appended verbatim, including spaces.
-		installOrder += ChannelName switch
+		folderName += ChannelName switch
 		{
 			nameof(ReleaseChannel.Release) => string.Empty,
 			"Release Candidate" => nameof(ReleaseChannel.ReleaseCandidate),
@@ -64,7 +64,7 @@ public class SoftwareChannel
 			_ => ChannelName,
 		};
 
-		return installOrder;
+		return folderName;
 	}
 
 	public required byte[] Icon { get; set; }

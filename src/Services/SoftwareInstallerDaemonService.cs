@@ -17,11 +17,11 @@ public class SoftwareInstallerDaemonService :IDisposable {
         versionsToInstall = new BlockingCollection<(InstallUnit, Dispatcher)>();
     }
 
-    public void AddToInstallQueue(InstallUnit version) {
+    public void AddToInstallQueue(InstallUnit installUnit) {
         // Each item carries the UI dispatcher so its callbacks are posted back to the
         // user-interface thread.
         var dispatcher = Dispatcher.UIThread;
-        versionsToInstall.Add((version, dispatcher));
+        versionsToInstall.Add((installUnit, dispatcher));
     }
 
     /// <summary>

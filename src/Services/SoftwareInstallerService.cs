@@ -109,7 +109,7 @@ public class SoftwareInstallerService
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
-            Trace.TraceError("SoftwareVersionsService.DownloadAndInstallSoftware.getPackageStream: {0}", ex.Message);
+            Trace.TraceError("SoftwareInstallerService.GetPackageStream: {0}", ex.Message);
             return null;
         }
     }
@@ -174,7 +174,7 @@ public class SoftwareInstallerService
         return fullPath.StartsWith(folderWithSeparator, comparison);
     }
 
-    internal static async Task MoveWithCleanup(string tempDir, 
+    internal static async Task RunSetupInFolder(string tempDir, 
                                                string setupPath, 
                                                string destFolder,
                                                CancellationToken cancellationToken = default)
@@ -371,7 +371,7 @@ public class SoftwareInstallerService
                 if (softwareChannel.SoftwareName == "RailLab" &&
                     softwareVersion.Version >= new Version(1,2,16))
                 {
-                    await MoveWithCleanup(tempDir, setupPath, versionFolder, cancellationToken);
+                    await RunSetupInFolder(tempDir, setupPath, versionFolder, cancellationToken);
                 }
                 else
                 {
@@ -391,10 +391,10 @@ public class SoftwareInstallerService
                                                     SoftwareVersion softwareVersion,
                                                     CancellationToken cancellationToken = default)
     {
-        var planedReleaseNotesPath = releaseNotesService.GetReleaseNotesPath(destFolder);
+        var plannedReleaseNotesPath = releaseNotesService.GetReleaseNotesPath(destFolder);
 
-        if (!string.IsNullOrWhiteSpace(planedReleaseNotesPath) &&
-            File.Exists(planedReleaseNotesPath))
+        if (!string.IsNullOrWhiteSpace(plannedReleaseNotesPath) &&
+            File.Exists(plannedReleaseNotesPath))
         {
             return;
         }
