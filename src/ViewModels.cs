@@ -507,13 +507,11 @@ namespace TalraRel.RLauncher
             // at once.
             version.IsLoading = true;
             RaiseCanExecuteChangedInstallCommands();
-            var pg = new Progress<int?>(version.OnProgress);
-            var ct = CancellationToken.None;
             // Both callbacks clear the busy flag and re-evaluate commands; errors are only traced,
             // not shown.
             installerDaemonService.AddToInstallQueue(new InstallUnit
             {
-                CancellationToken = ct,
+                CancellationToken = CancellationToken.None,
                 OnCompleted = x =>
                 {
                     version.IsLoading = false;
@@ -526,7 +524,7 @@ namespace TalraRel.RLauncher
                     Trace.TraceError(ex.Message);
                 },
                 Package = package.Entity,
-                Progress = pg,
+                Progress = new Progress<int?>(version.OnProgress),
                 SoftwareVersion = version.Entity,
                 SoftwareChannel = channel.Entity
             });
@@ -572,9 +570,7 @@ namespace TalraRel.RLauncher
         {
             if (string.IsNullOrWhiteSpace(softwareVersion.ReleaseNotesMarkdown))
             {
-                var cancellationTokenSource = CancellationToken.None;
-                string markdown = await releaseNotesService.GetReleaseNotes(softwareVersion.Entity, cancellationTokenSource);
-                softwareVersion.ReleaseNotesMarkdown = markdown;
+                softwareVersion.ReleaseNotesMarkdown = await releaseNotesService.GetReleaseNotes(softwareVersion.Entity, CancellationToken.None);
             }
             softwareVersion.ShowReleaseNotes = !softwareVersion.ShowReleaseNotes;
         }
@@ -622,7 +618,7 @@ namespace TalraRel.RLauncher
                 {
                     using (selected)
                     {
-                        var folder = selected?.TryGetLocalPath();
+                        var folder = selected.TryGetLocalPath();
                         // A picked folder with no local path, such as a non-file location, is
                         // ignored.
                         if (!string.IsNullOrWhiteSpace(folder))
@@ -647,9 +643,7 @@ namespace TalraRel.RLauncher
                 {
                     softwareVersionViewModel.IsLoading = true;
                     RaiseCanExecuteChangedInstallCommands();
-                    var pg = new Progress<int?>(softwareVersionViewModel.OnProgress);
-                    var ct = CancellationToken.None;
-                    await installerService.UninstallVersion(softwareVersionViewModel.Entity, ct);
+                    await installerService.UninstallVersion(softwareVersionViewModel.Entity, CancellationToken.None);
                 }
                 catch (Exception ex)
                 {

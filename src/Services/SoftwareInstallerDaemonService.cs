@@ -47,7 +47,6 @@ public class SoftwareInstallerDaemonService :IDisposable {
                 }
                 try {
                     Trace.TraceInformation("Installing \"{0}\"...", installUnit.Package.Name);
-                    await Task.CompletedTask;
                     var result = await _installerService.DownloadAndInstallSoftware(installUnit.SoftwareChannel, installUnit.SoftwareVersion, installUnit.Package, installUnit.Progress, installUnit.CancellationToken);
                     Trace.TraceInformation("Finished installing \"{0}\"", installUnit.Package.Name);
                     dispatcher.Post(() => { installUnit.OnCompleted(result); });

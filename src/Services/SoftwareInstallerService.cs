@@ -103,9 +103,8 @@ public class SoftwareInstallerService
     {
         try
         {
-            var packageStream = await httpClient.GetStreamAsync(Url.Combine("binaries", package.Name), 
-                                                                cancellationToken);
-            return packageStream;
+            return await httpClient.GetStreamAsync(Url.Combine("binaries", package.Name), 
+                                                   cancellationToken);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
@@ -223,7 +222,7 @@ public class SoftwareInstallerService
 
         using var process = new Process();
         process.StartInfo.FileName = setupPath;
-        process.StartInfo.Arguments = $"--silent";
+        process.StartInfo.Arguments = "--silent";
         process.StartInfo.UseShellExecute = false;
         process.StartInfo.RedirectStandardOutput = true;
         process.StartInfo.CreateNoWindow = true;
